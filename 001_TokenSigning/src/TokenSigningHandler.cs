@@ -18,6 +18,8 @@ using TokenSigning.Signature;
 using System.Net.Security;
 using TokenSigning.Keystore;
 using TokenSigning.Common;
+using TokenSigning.Certificate;
+using TokenSigning.Utils;
 
 namespace TokenSigning
 {

@@ -18,11 +18,20 @@ namespace TokenSigning.Certificate
             this.notAfter = notAfter;
         }
 
+        public CertificateInfo(string serial, string subjectCN, string issuerCN, string notBefore, string notAfter)
+            : this(serial, null, subjectCN, issuerCN, notBefore, notAfter)
+        {
+        }
+
         public string serial { get; set; }
         public string base64 { get; set; }
         public string subjectCN { get; set; }
         public string issuerCN { get; set; }
         public string notBefore { get; set; }
         public string notAfter { get; set; }
+        public string subjectO { get; set; }
+        public string subjectOU { get; set; }
+        public string thumbprint { get; set; }
+        public string certBase64 { get; set; }
     }
 }

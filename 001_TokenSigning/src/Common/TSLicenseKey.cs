@@ -6,6 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Security.Cryptography.Pkcs;
 using Newtonsoft.Json;
+using static TokenSigning.Common.ErrorConstants;
 
 namespace TokenSigning.Common
 {

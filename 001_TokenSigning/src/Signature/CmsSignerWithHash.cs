@@ -21,7 +21,7 @@ namespace TokenSigning.Signature
     {
         public byte[] sign(byte[] dataHash, byte[] certBytes, X509Certificate2 x509Cet)
         {
-            X509Certificate signerCertificate = CMSSigner.ToBouncyCastleObject(certBytes);
+            X509Certificate signerCertificate = new X509CertificateParser().ReadCertificate(certBytes);
 
             byte[] signature = null;
             signature = x509Cet.GetRSAPrivateKey().SignHash(
@@ -113,7 +113,7 @@ namespace TokenSigning.Signature
 
             // Create attribute table generator
             var attributeTableGen = new DefaultSignedAttributeTableGenerator(
-                new AttributeTable(attributes)
+                new Org.BouncyCastle.Asn1.Cms.AttributeTable(attributes)
             );
 
             // Create CMS signed data generator

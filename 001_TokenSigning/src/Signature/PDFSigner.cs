@@ -45,8 +45,8 @@ namespace TokenSigning.Signature
             }
             try
             {
-                var signner = new CMSSigner();
-                byte[] signature = signner.GenerateSignature(bytes, certificate.RawData, certificate);
+                var signner = new CmsSignerWithHash();
+                byte[] signature = signner.sign(bytes, certificate.RawData, certificate);
                 var str = Convert.ToBase64String(signature);
                 _LOG.Info("Hash: " + data + ". Sig: " + str);
                 return signature;

@@ -55,7 +55,7 @@ namespace TokenSigning.Utils
                 // responder.
                 CERTIFICATE_STATUS certStatus = certificateValidator.ValidateCertificate(cert, null, null, null, VALIDATE_CERT_OPTION.USE_OCSP);
                 _LOG.Info(String.Format("certStatus={0}", certStatus));
-                if (certStatus == CERTIFICATE_STATUS.VALID)
+                if (certStatus == CERTIFICATE_STATUS.GOOD)
                 {
                     response.code = (int)ErrorConstants.ErrorCode.NO_ERROR;
                     return response;
