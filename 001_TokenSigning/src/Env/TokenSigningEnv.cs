@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 
@@ -27,23 +26,26 @@ namespace TokenSigningEnv.Common
                 if (SetDefaultDllDirectories(0x0A00))
                     return "SetDefaultDllDirectories(0x0A00)";
             }
-            catch (DllNotFoundException)
-            {
-                return "kernel32 not available; default search order kept";
-            }
             catch (EntryPointNotFoundException)
             {
+                // No such export on this system: the SetDllDirectory step below.
+            }
+            catch (DllNotFoundException)
+            {
+                return NO_KERNEL32;
             }
             try
             {
                 SetDllDirectory(string.Empty);
                 return "SetDllDirectory(\"\")";
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException)
             {
-                return "not applied: " + ex.Message;
+                return NO_KERNEL32;
             }
         }
+
+        private const string NO_KERNEL32 = "kernel32 not available; default search order kept";
     }
 
     public static class TSConstant
@@ -79,8 +81,7 @@ namespace TokenSigningWs
 
         internal static string ProgramFolder()
         {
-            Assembly entry = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
-            return Path.GetDirectoryName(entry.Location);
+            return AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
         }
     }
 }
