@@ -7,7 +7,6 @@ using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Net.Pkcs11Interop.HighLevelAPI;
-using Net.Pkcs11Interop.HighLevelAPI41;
 using Net.Pkcs11Interop.Common;
 
 namespace TokenSigning.Token
@@ -82,12 +81,12 @@ namespace TokenSigning.Token
 
             // Specify how the key should be searched
             List<IObjectAttribute> keySearchTemplate = new List<IObjectAttribute>();
-            keySearchTemplate.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY));
-            keySearchTemplate.Add(new ObjectAttribute(CKA.CKA_KEY_TYPE, CKK.CKK_RSA));
+            keySearchTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY));
+            keySearchTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_KEY_TYPE, CKK.CKK_RSA));
             // PKCS#11 stores big integers as unsigned big-endian bytes. The signed form would add
             // a leading 0x00 when the top bit is set, and then the template would not match.
-            keySearchTemplate.Add(new ObjectAttribute(CKA.CKA_MODULUS, rsa.Modulus.ToByteArrayUnsigned()));
-            keySearchTemplate.Add(new ObjectAttribute(CKA.CKA_PUBLIC_EXPONENT, rsa.Exponent.ToByteArrayUnsigned()));
+            keySearchTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_MODULUS, rsa.Modulus.ToByteArrayUnsigned()));
+            keySearchTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_PUBLIC_EXPONENT, rsa.Exponent.ToByteArrayUnsigned()));
 
             // Search for private key
             List<IObjectHandle> foundObjects = session.FindAllObjects(keySearchTemplate);
@@ -111,23 +110,23 @@ namespace TokenSigning.Token
 
             // Specify how the certificate should be stored
             List<IObjectAttribute> certificateAtributes = new List<IObjectAttribute>();
-            certificateAtributes.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE));
+            certificateAtributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE));
             // Stored persistently on the token and readable without login.
-            certificateAtributes.Add(new ObjectAttribute(CKA.CKA_TOKEN, true));
-            certificateAtributes.Add(new ObjectAttribute(CKA.CKA_PRIVATE, false));
-            certificateAtributes.Add(new ObjectAttribute(CKA.CKA_MODIFIABLE, true));
+            certificateAtributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true));
+            certificateAtributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_PRIVATE, false));
+            certificateAtributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_MODIFIABLE, true));
             // Copying the key's label and CKA_ID lets applications pair the certificate with its
             // private key.
-            certificateAtributes.Add(new ObjectAttribute(CKA.CKA_LABEL, objectAttributes[0].GetValueAsString()));
-            certificateAtributes.Add(new ObjectAttribute(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509));
-            certificateAtributes.Add(new ObjectAttribute(CKA.CKA_TRUSTED, false));
-            certificateAtributes.Add(new ObjectAttribute(CKA.CKA_SUBJECT, x509.SubjectDN.GetDerEncoded()));
-            certificateAtributes.Add(new ObjectAttribute(CKA.CKA_ID, objectAttributes[1].GetValueAsByteArray()));
-            certificateAtributes.Add(new ObjectAttribute(CKA.CKA_ISSUER, x509.IssuerDN.GetDerEncoded()));
+            certificateAtributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, objectAttributes[0].GetValueAsString()));
+            certificateAtributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509));
+            certificateAtributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TRUSTED, false));
+            certificateAtributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SUBJECT, x509.SubjectDN.GetDerEncoded()));
+            certificateAtributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, objectAttributes[1].GetValueAsByteArray()));
+            certificateAtributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ISSUER, x509.IssuerDN.GetDerEncoded()));
             // The serial is stored as a full DER INTEGER with tag and length, not as raw bytes.
             // For example, serial 1 becomes 02 01 01.
-            certificateAtributes.Add(new ObjectAttribute(CKA.CKA_SERIAL_NUMBER, new DerInteger(x509.SerialNumber).GetDerEncoded()));
-            certificateAtributes.Add(new ObjectAttribute(CKA.CKA_VALUE, x509.GetEncoded()));
+            certificateAtributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SERIAL_NUMBER, new DerInteger(x509.SerialNumber).GetDerEncoded()));
+            certificateAtributes.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_VALUE, x509.GetEncoded()));
 
             // Create certificate
             return session.CreateObject(certificateAtributes);
