@@ -52,7 +52,9 @@ namespace Tests
             p.WaitForExit();
             if (p.ExitCode != 0) throw new InvalidOperationException("setup-softhsm.sh failed: " + err);
             Environment.SetEnvironmentVariable("SOFTHSM2_CONF", Path.Combine(dir, "softhsm2.conf"));
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(dir, true); } catch { } };
+            EventHandler remove = (s, e) => { try { Directory.Delete(dir, true); } catch { } };
+            AppDomain.CurrentDomain.DomainUnload += remove;
+            AppDomain.CurrentDomain.ProcessExit += remove;
             _Dir = dir;
             string check = DriverDir;
         }
