@@ -1,4 +1,3 @@
-// SKELETON
 namespace TokenSigning.Certificate
 {
     public enum CERTIFICATE_STATUS { GOOD, EXPIRED, NOT_YET_VALID, REVOKED, UNKNOWN, CERT_NOT_TRUSTED, NOT_KEY_USAGE }
