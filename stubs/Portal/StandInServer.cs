@@ -470,15 +470,7 @@ namespace PortalStandIn
 
         private static int CompareVersion(string a, string b)
         {
-            var pa = a.Split('.'); var pb = b.Split('.');
-            for (int i = 0; i < Math.Max(pa.Length, pb.Length); i++)
-            {
-                int x = 0, y = 0;
-                if (i < pa.Length) int.TryParse(pa[i], out x);
-                if (i < pb.Length) int.TryParse(pb[i], out y);
-                if (x != y) return x.CompareTo(y);
-            }
-            return 0;
+            return new Version(a).CompareTo(new Version(b));
         }
 
         private static string Cookie(Request r, string name)
