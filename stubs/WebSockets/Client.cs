@@ -66,7 +66,7 @@ namespace WebSockets.Client
             if (response == null || !response.StartsWith("HTTP/1.1 101")
                 || !response.Contains("Sec-WebSocket-Accept: " + HandshakeUtils.ComputeSocketAcceptString(key)))
                 throw new IOException("WebSocket handshake failed: " + (response == null ? "connection closed" : response.Split('\r')[0]));
-            _logger.Information(GetType(), "Connection opened to {0}", uri);
+            Logger.Information(GetType(), "Connection opened to {0}", uri);
 
             ConnectionOpened?.Invoke(this, EventArgs.Empty);
             try

@@ -26,13 +26,13 @@ namespace WebSockets.Common
     {
         private readonly object _sendLock = new object();
         private readonly bool _maskFrames;
-        protected readonly IWebSocketLogger _logger;
+        protected readonly IWebSocketLogger Logger;
         protected Stream _stream;
 
         protected WebSocketBase(bool maskFrames, IWebSocketLogger logger)
         {
             _maskFrames = maskFrames;
-            _logger = logger;
+            Logger = logger;
         }
 
         protected virtual void OnTextFrame(string text) { }

@@ -265,7 +265,7 @@ namespace WebSockets.Server.WebSocket
             Match key = Regex.Match(_header, @"^Sec-WebSocket-Key:\s*(\S+)\s*$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
             if (!key.Success)
             {
-                _logger.Warning(GetType(), "WebSocket upgrade without Sec-WebSocket-Key");
+                Logger.Warning(GetType(), "WebSocket upgrade without Sec-WebSocket-Key");
                 Http.HttpResponse.Write(_stream, "400 Bad Request", null, new byte[0]);
                 return;
             }
