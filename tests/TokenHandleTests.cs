@@ -159,6 +159,32 @@ namespace Tests
             Assert.Contains("rejected", (string)r["raw"]);
         }
 
+        [Fact]
+        public void GetMiddlewareHashHashesTheDriversItFinds()
+        {
+            // Under Mono the system folder is "", so a driver name resolves from the current folder.
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = SoftHsm.DriverDir;
+            try
+            {
+                var rsp = new TokenSigningHandler().GetMiddlewareHash(Args("dllName", "SignatureP11", "dllList", "NoSuchDriver.dll, ../SignatureP11.dll"));
+                Assert.Equal(1, rsp.code);
+                var items = JArray.Parse(rsp.data);
+                Assert.Equal(2, items.Count);
+                Assert.True((bool)items[0]["found"]);
+                string sha = BitConverter.ToString(System.Security.Cryptography.SHA256.Create()
+                    .ComputeHash(System.IO.File.ReadAllBytes("/usr/lib/softhsm/libsofthsm2.so"))).Replace("-", "").ToLowerInvariant();
+                Assert.Equal(sha, (string)items[0]["sha256"]);
+                Assert.False((bool)items[0]["signed"]);
+                Assert.False((bool)items[1]["found"]);
+                Assert.Equal(-1, new TokenSigningHandler().GetMiddlewareHash(Args()).code);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+            }
+        }
+
         /// <summary>A logged-in session on the WDNX token, opened by the test itself.</summary>
         static void WithToken(Action<ISession> action)
         {
