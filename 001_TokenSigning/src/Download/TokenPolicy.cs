@@ -34,7 +34,8 @@ namespace TokenSigning.Download
         {
             var args = new JObject();
             args["dllName"] = token.DllName;
-            args["tokenSerial"] = (token.SerialNumber ?? "").Trim().Trim('\0', ' ').Trim();
+            // GetFipsVersion strips the padding of both serials before it compares them.
+            args["tokenSerial"] = token.SerialNumber;
             var rsp = handler.GetFipsVersion(args);
             if (rsp.code != 1)
                 return new Decision { Allowed = false, Reason = rsp.error, Method = "none", Fips = "unknown", Raw = rsp.error ?? "" };

@@ -6,7 +6,6 @@ using log4net;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
@@ -42,8 +41,8 @@ namespace TokenSigning.Keystore
                     signer.BlockUpdate(data, 0, data.Length);
                     return signer.GenerateSignature();
                 });
-                response.privateKey = ToPem(keyPair.Private);
-                response.publicKey = ToPem(keyPair.Public);
+                response.privateKey = JcaPKCS10CertificationRequestBuilder.ToPem(keyPair.Private);
+                response.publicKey = JcaPKCS10CertificationRequestBuilder.ToPem(keyPair.Public);
                 response.keyID = Guid.NewGuid().ToString("N");
                 lock (_KeyPairs)
                 {
@@ -137,17 +136,6 @@ namespace TokenSigning.Keystore
         {
             IList<string> values = certificate.SubjectDN.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.CN);
             return values.Count > 0 ? values[0] : certificate.SerialNumber.ToString(16);
-        }
-
-        private static string ToPem(object key)
-        {
-            using (StringWriter sw = new StringWriter())
-            {
-                PemWriter pemWriter = new PemWriter(sw);
-                pemWriter.WriteObject(key);
-                pemWriter.Writer.Flush();
-                return sw.ToString();
-            }
         }
     }
 }

@@ -45,10 +45,16 @@ namespace TokenSigning.Token
                 new AlgorithmIdentifier(PkcsObjectIdentifiers.Sha256WithRsaEncryption, DerNull.Instance),
                 new DerBitString(sign(_Info.GetDerEncoded())));
 
+            return ToPem(new Org.BouncyCastle.Utilities.IO.Pem.PemObject("CERTIFICATE REQUEST", request.GetEncoded()));
+        }
+
+        /// <summary>A key, or a PEM object, as PEM text.</summary>
+        internal static string ToPem(object obj)
+        {
             using (StringWriter sw = new StringWriter())
             {
                 PemWriter pemWriter = new PemWriter(sw);
-                pemWriter.WriteObject(new Org.BouncyCastle.Utilities.IO.Pem.PemObject("CERTIFICATE REQUEST", request.GetEncoded()));
+                pemWriter.WriteObject(obj);
                 pemWriter.Writer.Flush();
                 return sw.ToString();
             }
