@@ -11,6 +11,7 @@ using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Ocsp;
 using Org.BouncyCastle.OpenSsl;
@@ -214,7 +215,13 @@ namespace PortalStandIn
         /// <summary>A new key and a certificate for subjectDn, as a PKCS#12 Mono can import (3DES).</summary>
         public byte[] IssuePfx(string subjectDn, string password, IssueOptions o, string baseUrl)
         {
-            var kp = NewKeyPair();
+            // Mono's user store pads the private key's integers to the modulus' (or a prime's)
+            // length and its native key import refuses a padded integer, so a key with a shorter
+            // one is drawn again.
+            AsymmetricCipherKeyPair kp;
+            RsaPrivateCrtKeyParameters k;
+            do { kp = NewKeyPair(); k = (RsaPrivateCrtKeyParameters)kp.Private; }
+            while (k.Exponent.BitLength <= 2040 || new[] { k.DP, k.DQ, k.QInv }.Any(v => v.BitLength <= 1016));
             var cert = Issue(new X509Name(subjectDn), kp.Public, o ?? new IssueOptions(), baseUrl);
             var store = new Pkcs12StoreBuilder()
                 .SetKeyAlgorithm(PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc)
