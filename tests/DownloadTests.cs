@@ -50,6 +50,15 @@ namespace Tests
                 { "passphrase", Pass }, { "certificateType", type } };
         }
 
+        /// <summary>Posts to the form's own thread, as the agent's one UI thread does: Mono's
+        /// WinForms context posts to the thread that first made one, another test's here.</summary>
+        sealed class FormContext : System.Threading.SynchronizationContext
+        {
+            readonly Control _form;
+            public FormContext(Control form) { _form = form; }
+            public override void Post(System.Threading.SendOrPostCallback d, object state) { _form.BeginInvoke(d, state); }
+        }
+
         static IEnumerable<Control> All(Control c)
         {
             foreach (Control k in c.Controls)
@@ -224,6 +233,30 @@ namespace Tests
                 var wrongSum = new UpdateManifest { version = m.version, url = m.url, sha256 = new string('0', 64) };
                 Assert.Contains("(checksum)", await AutoUpdater.DownloadAndInstallAsync(wrongSum, null));
                 Assert.Equal("Downloaded file is not signed by JalteRex. Update aborted.", await AutoUpdater.DownloadAndInstallAsync(m, null));
+
+                // The dialog's Download and install ends on the refusal, not on a progress report still queued.
+                string shown = null;
+                var ui = new System.Threading.Thread(() =>
+                {
+                    try
+                    {
+                        using (var f = new UpdateForm(m))
+                        {
+                            f.Show();
+                            System.Threading.SynchronizationContext.SetSynchronizationContext(new FormContext(f));
+                            Button install = All(f).OfType<Button>().First(b => b.Text == "Download and install");
+                            install.PerformClick();
+                            DateTime end = DateTime.UtcNow.AddSeconds(60);
+                            while (!install.Enabled && DateTime.UtcNow < end) Application.DoEvents();
+                            for (end = DateTime.UtcNow.AddSeconds(0.5); DateTime.UtcNow < end;) Application.DoEvents();
+                            shown = ((Label)typeof(UpdateForm).GetField("_lStatus", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f)).Text;
+                        }
+                    }
+                    catch (Exception e) { shown = e.ToString(); }
+                });
+                ui.Start();
+                ui.Join();
+                Assert.Equal("Downloaded file is not signed by JalteRex. Update aborted.", shown);
             }
         }
     }

@@ -301,15 +301,18 @@ namespace TokenSigning.Download
             _bar.Visible = true;
             _lStatus.Text = "Downloading…";
             // Progress<int> is created on the UI thread, so these updates are posted back to it
-            // and can touch the controls.
+            // and can touch the controls. Reports still queued once the download has returned
+            // leave the text alone, so they cannot overwrite the result.
+            bool returned = false;
             var prog = new Progress<int>(p =>
             {
                 // The value is clamped because the bar throws above its maximum, and the body can
                 // be longer than the announced length.
                 _bar.Value = Math.Min(100, p);
-                _lStatus.Text = "Downloading… " + p + "%";
+                if (!returned) _lStatus.Text = "Downloading… " + p + "%";
             });
             string err = await AutoUpdater.DownloadAndInstallAsync(_m, prog);
+            returned = true;
             if (err != null)
             {
                 _lStatus.ForeColor = Branding.Bad;
