@@ -94,6 +94,8 @@ namespace Tests
             var unknown = _handler.GetCertificate(Req("0badc0de"));
             Assert.Equal(3, unknown.code);
             Assert.Equal("Not found certificate", unknown.error);
+            // keyusages and alternativename are optional.
+            Assert.Equal(1, _handler.GetCertificate(new JObject { ["serial"] = _f.Signer.SerialNumber }).code);
 
             // Without a serial: the key usages and the subject alternative name pick the signer.
             var bySan = _handler.GetCertificate(Req(null, "DigitalSignature, NonRepudiation", CertificateFixture.SignerEmail));
@@ -112,28 +114,40 @@ namespace Tests
             var signer = new XMLSigner();
             Assert.True(signer.VerifySignature(xml));
             Assert.False(signer.VerifySignature(Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(xml).Replace(">10<", ">11<"))));
+            Assert.Contains("Algorithm=\"" + System.Security.Cryptography.Xml.SignedXml.XmlDsigRSASHA256Url + "\"", Encoding.UTF8.GetString(xml));
+            Assert.Contains("Algorithm=\"" + System.Security.Cryptography.Xml.SignedXml.XmlDsigSHA256Url + "\"", Encoding.UTF8.GetString(xml));
+            Assert.Equal(1, _handler.SignXml(B64("<a/>"), new JObject { ["serial"] = _f.Signer.SerialNumber }).code);
 
-            Assert.Equal(-1, _handler.SignXml(B64("amount=10"), Req(_f.Signer.SerialNumber)).code);
+            // Not XML: the signer's own code 6, not a failure of the handler.
+            Assert.Equal(6, _handler.SignXml(B64("amount=10"), Req(_f.Signer.SerialNumber)).code);
         }
 
         [Fact]
         public void SignPdfHash_HexAndBase64_CmsSignatureVerifiesOverTheHash()
         {
-            foreach (var hash in new[] { Sha256("pdf one"), Sha256("pdf two") })
+            foreach (var doc in new[] { "pdf one", "pdf two" })
             {
+                var hash = Sha256(doc);
                 foreach (var data in new[] { BitConverter.ToString(hash).Replace("-", ""), Convert.ToBase64String(hash) })
                 {
                     var res = _handler.SignPdfHash(data, Req(_f.Signer.SerialNumber));
                     Assert.Equal(1, res.code);
                     var cms = new CmsSignedData(Convert.FromBase64String(res.data));
                     var signerInfo = cms.GetSignerInfos().GetSigners().Single();
-                    Assert.Equal(_f.Signer.RawData, cms.GetCertificates().EnumerateMatches(null).Single().GetEncoded());
+                    var cert = cms.GetCertificates().EnumerateMatches(null).Single();
+                    Assert.Equal(_f.Signer.RawData, cert.GetEncoded());
+                    // A verifier given the document as the detached content accepts the signature.
+                    Assert.True(new CmsSignedData(new CmsProcessableByteArray(Encoding.UTF8.GetBytes(doc)), cms.GetEncoded())
+                        .GetSignerInfos().GetSigners().Single().Verify(cert));
                     Assert.True(_f.Signer.GetRSAPublicKey().VerifyHash(hash, signerInfo.GetSignature(), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
                     hash[0] ^= 1;
                     Assert.False(_f.Signer.GetRSAPublicKey().VerifyHash(hash, signerInfo.GetSignature(), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
                     hash[0] ^= 1;
                 }
             }
+            Assert.Equal(1, _handler.SignPdfHash(Convert.ToBase64String(Sha256("pdf")), new JObject { ["serial"] = _f.Signer.SerialNumber }).code);
+            // Neither hex nor Base64: the signer's own code 6.
+            Assert.Equal(6, _handler.SignPdfHash("not a hash!", Req(_f.Signer.SerialNumber)).code);
         }
 
         [Fact]
@@ -146,6 +160,7 @@ namespace Tests
             var doc = new XmlDocument();
             doc.LoadXml(Encoding.UTF8.GetString(xml));
             Assert.Equal("session-42", doc.SelectSingleNode("/authen/session").InnerText);
+            Assert.Equal(1, _handler.AuthenByToken("session-43", new JObject { ["serial"] = _f.Signer.SerialNumber }).code);
         }
 
         [Fact]
@@ -192,6 +207,9 @@ namespace Tests
                 // Judged at timeCheck: before the revocation the certificate was not revoked yet.
                 Assert.Equal(CRLCertStatus.UNREVOKED, validator.CheckCRL(Convert.ToBase64String(revoked.RawData), null,
                     DateTime.Now.AddHours(-1).ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture)));
+                // A user certificate without a subject key identifier still finds its issuer.
+                var noSki = _f.Ca.IssuePfx("CN=No Ski,O=Test Org,C=IN", "pw", new IssueOptions { SubjectKeyIdentifier = false });
+                Assert.Equal(CRLCertStatus.UNREVOKED, validator.CheckCRL(Convert.ToBase64String(new X509Certificate2(noSki, "pw").RawData)));
             }
             finally
             {

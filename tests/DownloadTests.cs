@@ -104,6 +104,11 @@ namespace Tests
                 // This build carries no Authenticode signature, so the wizard stops at open.
                 Assert.Contains(All(f).OfType<Label>(), l => l.Text.Contains("failed its integrity check (TokenSigning.exe carries no Authenticode signature)"));
                 Assert.False(All(f).OfType<Button>().First(b => b.Text == "Find DSC").Enabled);
+                // Start over does not pass the check either.
+                typeof(DownloadDscForm).GetMethod("StartOver", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(f, null);
+                Application.DoEvents();
+                Assert.Contains(All(f).OfType<Label>(), l => l.Text.Contains("failed its integrity check"));
+                Assert.False(All(f).OfType<Button>().First(b => b.Text == "Find DSC").Enabled);
                 f.Close();
             }
         }

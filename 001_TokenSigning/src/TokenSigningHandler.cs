@@ -43,10 +43,9 @@ namespace TokenSigning
         {
             TSReponse reponse = new TSReponse();
             string serial = obj == null ? null : (string)obj.GetValue("serial");
-            // Unlike serial, these two fields are trimmed without a null check, so a request
-            // object that lacks either field throws here.
-            string keyUsages = obj == null ? null : ((string)obj.GetValue("keyusages")).Trim();
-            string alternativeName = obj == null ? null : ((string)obj.GetValue("alternativename")).Trim();
+            // These two fields are optional; a request object that lacks either leaves it null.
+            string keyUsages = obj == null ? null : ((string)obj.GetValue("keyusages"))?.Trim();
+            string alternativeName = obj == null ? null : ((string)obj.GetValue("alternativename"))?.Trim();
 
             if (!String.IsNullOrEmpty(serial))
             {
@@ -602,15 +601,15 @@ namespace TokenSigning
         public TSReponse SignXml(String data, JObject obj)
         {
             TSReponse response = new TSReponse();
-            // Starts at -1 so any exception, including bad Base64 or a missing keyusages or
-            // alternativename field, leaves a failure code with no error text.
+            // Starts at -1 so any exception, such as bad Base64, leaves a failure code with no
+            // error text.
             response.code = -1;
 
             try
             {
                 string serial = obj == null ? null : (string)obj.GetValue("serial");
-                string keyUsages = obj == null ? null : ((string)obj.GetValue("keyusages")).Trim();
-                string alternativeName = obj == null ? null : ((string)obj.GetValue("alternativename")).Trim();
+                string keyUsages = obj == null ? null : ((string)obj.GetValue("keyusages"))?.Trim();
+                string alternativeName = obj == null ? null : ((string)obj.GetValue("alternativename"))?.Trim();
                 if (!String.IsNullOrEmpty(serial))
                 {
                     serial = serial.Trim();
@@ -638,8 +637,8 @@ namespace TokenSigning
             try
             {
                 string serial = obj == null ? null : (string)obj.GetValue("serial");
-                string keyUsages = obj == null ? null : ((string)obj.GetValue("keyusages")).Trim();
-                string alternativeName = obj == null ? null : ((string)obj.GetValue("alternativename")).Trim();
+                string keyUsages = obj == null ? null : ((string)obj.GetValue("keyusages"))?.Trim();
+                string alternativeName = obj == null ? null : ((string)obj.GetValue("alternativename"))?.Trim();
                 if (!String.IsNullOrEmpty(serial))
                 {
                     serial = serial.Trim();
@@ -677,8 +676,8 @@ namespace TokenSigning
                 // which ends in code -1.
                 String authenData = CreateXmlAuthen(data);
                 string serial = obj == null ? null : (string)obj.GetValue("serial");
-                string keyUsages = obj == null ? null : ((string)obj.GetValue("keyusages")).Trim();
-                string alternativeName = obj == null ? null : ((string)obj.GetValue("alternativename")).Trim();
+                string keyUsages = obj == null ? null : ((string)obj.GetValue("keyusages"))?.Trim();
+                string alternativeName = obj == null ? null : ((string)obj.GetValue("alternativename"))?.Trim();
                 if (!String.IsNullOrEmpty(serial))
                 {
                     serial = serial.Trim();
@@ -703,7 +702,7 @@ namespace TokenSigning
             try
             {
                 // The XML is built in a uniquely named temp file and read back as bytes; the file
-                // is not deleted afterwards.
+                // is deleted afterwards.
                 string filePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".xml");
                 using (var writer = XmlWriter.Create(filePath))
                 {
@@ -712,7 +711,8 @@ namespace TokenSigning
                     writer.WriteEndElement();
                     writer.Flush();
                 }
-                return Convert.ToBase64String(File.ReadAllBytes(filePath));
+                try { return Convert.ToBase64String(File.ReadAllBytes(filePath)); }
+                finally { File.Delete(filePath); }
             }
             catch (Exception e)
             {

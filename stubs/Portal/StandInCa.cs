@@ -37,6 +37,8 @@ namespace PortalStandIn
         public bool DocumentSigning = true;
         /// <summary>Subject alternative name (rfc822Name), when given.</summary>
         public string Email;
+        /// <summary>Adds the subject key identifier. Default true.</summary>
+        public bool SubjectKeyIdentifier = true;
     }
 
     /// <summary>The CA: a self-signed RSA root kept as ca.crt/ca.key in the state folder.</summary>
@@ -126,7 +128,8 @@ namespace PortalStandIn
             var ekus = new List<DerObjectIdentifier> { KeyPurposeID.id_kp_emailProtection, KeyPurposeID.id_kp_clientAuth };
             if (o.DocumentSigning) { ekus.Add(new DerObjectIdentifier(DocumentSigningMs)); ekus.Add(new DerObjectIdentifier(DocumentSigningKp)); }
             g.AddExtension(X509Extensions.ExtendedKeyUsage, false, new DerSequence(ekus.Cast<Asn1Encodable>().ToArray()));
-            g.AddExtension(X509Extensions.SubjectKeyIdentifier, false, X509ExtensionUtilities.CreateSubjectKeyIdentifier(publicKey));
+            if (o.SubjectKeyIdentifier)
+                g.AddExtension(X509Extensions.SubjectKeyIdentifier, false, X509ExtensionUtilities.CreateSubjectKeyIdentifier(publicKey));
             g.AddExtension(X509Extensions.AuthorityKeyIdentifier, false, X509ExtensionUtilities.CreateAuthorityKeyIdentifier(Cert.GetPublicKey()));
             g.AddExtension(X509Extensions.AuthorityInfoAccess, false, new AuthorityInformationAccess(new[] {
                 new AccessDescription(AccessDescription.IdADCAIssuers, new GeneralName(GeneralName.UniformResourceIdentifier, baseUrl + "/ca.cer")),

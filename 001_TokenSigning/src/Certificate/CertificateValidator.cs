@@ -309,7 +309,7 @@ namespace TokenSigning.Certificate
                     }
 
                     //note ROOT CA 
-                    if (authorityKeyIdentifier.ToLower().Equals(subjectKeyIdentifier.ToLower()))
+                    if (authorityKeyIdentifier.Equals(subjectKeyIdentifier, StringComparison.OrdinalIgnoreCase))
                     {
                         return certChain;
                     }
@@ -320,7 +320,7 @@ namespace TokenSigning.Certificate
                     // The issuer is accepted only if its subject key identifier matches the
                     // child's authority key identifier and its key verifies the child's signature.
                     // Otherwise the chain stops short.
-                    if (issuerCert != null && authorityKeyIdentifier.ToLower().Equals(subjectKeyIdentifierIssuerCert.ToLower())
+                    if (issuerCert != null && authorityKeyIdentifier.Equals(subjectKeyIdentifierIssuerCert, StringComparison.OrdinalIgnoreCase)
                         && IsIssuedBy(certChain[indexCert], issuerCert))
                     {
                         certChain.Add(issuerCert);

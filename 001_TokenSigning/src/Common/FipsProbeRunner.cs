@@ -57,17 +57,16 @@ namespace TokenSigning.Common
 
             using (Process p = Process.Start(psi))
             {
-                // Stderr is drained asynchronously while stdout is read, so a full pipe cannot
-                // stall the child.
+                // Stdout and stderr are drained asynchronously, so a full pipe cannot stall the
+                // child and a child that hangs with stdout open still meets the timeout.
                 Task<string> readError = p.StandardError.ReadToEndAsync();
-                string stdout = p.StandardOutput.ReadToEnd();
-                // ReadToEnd returns once stdout closes, so this wait only covers a child that
-                // closed stdout but has not exited.
+                Task<string> readOutput = p.StandardOutput.ReadToEndAsync();
                 if (!p.WaitForExit(TimeoutMs))
                 {
                     try { p.Kill(); } catch { }
                     throw new TimeoutException("FIPS probe timed out");
                 }
+                string stdout = readOutput.Result;
                 string stderr = "";
                 // Stderr gets at most 2 seconds more; a timeout or error leaves it empty.
                 try { stderr = readError.Wait(2000) ? (readError.Result ?? "") : ""; } catch { }

@@ -25,8 +25,8 @@ namespace TokenSigning.Common
         private static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int x, int y, int cx, int cy, uint uFlags);
         //kill all other processes of the same type
         public static void KillOtherProcess(string processName){
-            // A failure to kill one process stops the loop, so the processes after it keep
-            // running.
+            // A failure to kill one process is passed over, so the processes after it are still
+            // killed.
             try
                 {
                     Process[] appProcess = Process.GetProcessesByName(processName);
@@ -35,7 +35,7 @@ namespace TokenSigning.Common
                         //if the process is not this instance, kill it
                         if (!process.Id.Equals(CurrentProcessId))
                             {
-                                process.Kill();
+                                try { process.Kill(); } catch { }
                             }
                     }
                 }

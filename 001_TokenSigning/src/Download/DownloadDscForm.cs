@@ -230,7 +230,8 @@ namespace TokenSigning.Download
             };
             _card.Paint += (s, e) =>
             {
-                e.Graphics.DrawRectangle(new Pen(CardBorder), 0, 0, _card.Width - 1, _card.Height - 1);
+                using (var pen = new Pen(CardBorder))
+                    e.Graphics.DrawRectangle(pen, 0, 0, _card.Width - 1, _card.Height - 1);
             };
 
             _pCreds = BuildCredsPanel();
@@ -444,6 +445,7 @@ namespace TokenSigning.Download
         }
 
         private bool _upgradeLocked;   // hard-stop locked + update prompt visible
+        private bool _integrityFailed; // the integrity check failed at load; Start over stays off too
         /// <summary>
         /// The upgrade lock is permanent for this window: StartOver returns early and the timers
         /// leave the buttons disabled.
@@ -490,9 +492,10 @@ namespace TokenSigning.Download
         /// </summary>
         private async void StartOver()
         {
-            // Quiet no-op while busy; suppressed after upgrade the app must not be used at all.
+            // Quiet no-op while busy; suppressed after upgrade or a failed integrity check the app
+            // must not be used at all.
             if (_prog.Visible) return;
-            if (_upgradeLocked)
+            if (_upgradeLocked || _integrityFailed)
                 return;
 
             _appId = null; _passphrase = null; _enrolment = null;
@@ -644,6 +647,7 @@ namespace TokenSigning.Download
             {
                 Error("This copy of ZenraTro-Utility failed its integrity check (" + ClientIntegrity.LastReason + "). Please reinstall it from the ZenraTro portal.");
                 _bFind.Enabled = false;
+                _integrityFailed = true;
                 return;
             }
 

@@ -141,8 +141,9 @@ namespace TokenSigning.Signature
             // Create a CmsSignedDataGenerator
             CmsSignedDataGenerator generator = new CmsSignedDataGenerator();
 
-            // Build the signer info from the precomputed signature
-            SignerInfoGenerator sigGen = new SignerInfoGeneratorBuilder()
+            // Build the signer info from the precomputed signature; it covers the hash itself, so
+            // the signer info carries no signed attributes
+            SignerInfoGenerator sigGen = new SignerInfoGeneratorBuilder().SetDirectSignature(true)
                        .Build(new PreComputedSigner(signature), signerCertificate);
             generator.AddSignerInfoGenerator(sigGen);
             // Add signer certificate

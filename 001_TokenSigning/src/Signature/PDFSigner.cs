@@ -89,6 +89,7 @@ namespace TokenSigning.Signature
             if (!mscertificate.HasPrivateKey)
             {
                 response.code = 4;
+                return response;
             }
             response = Utils.Utils.checkCert(mscertificate);
             if (response.code != 1)
@@ -100,6 +101,11 @@ namespace TokenSigning.Signature
             try
             {
                 var dataSign = Sign(data, mscertificate, out code);
+                if (dataSign == null)
+                {
+                    response.code = code;
+                    return response;
+                }
                 response.code = 1;
                 response.data = Convert.ToBase64String(dataSign);
             }

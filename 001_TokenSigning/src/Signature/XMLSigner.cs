@@ -66,11 +66,12 @@ namespace TokenSigning.Signature
                 var signedXml = new SignedXml(xmlDocument)
                 {
                     SigningKey = (RSACryptoServiceProvider)certificate.PrivateKey,
-                    SignedInfo = { SignatureMethod = SignatureMethod_SHA1 }
+                    SignedInfo = { SignatureMethod = SignedXml.XmlDsigRSASHA256Url }
                 };
                 var reference = new Reference
                 {
-                    Uri = ""
+                    Uri = "",
+                    DigestMethod = SignedXml.XmlDsigSHA256Url
                 };
 
                 var xmlDsigEnvelopedSignatureTransform = new XmlDsigEnvelopedSignatureTransform();
@@ -127,6 +128,7 @@ namespace TokenSigning.Signature
             if (!mscertificate.HasPrivateKey)
             {
                 response.code = 4;
+                return response;
             }
             response = Utils.Utils.checkCert(mscertificate);
             if (response.code != 1)
@@ -138,6 +140,11 @@ namespace TokenSigning.Signature
             try
             {
                 var dataSign = Sign(data, mscertificate, out code);
+                if (dataSign == null)
+                {
+                    response.code = code;
+                    return response;
+                }
                 response.code = 1;
                 response.data = Convert.ToBase64String(dataSign);
             }
