@@ -19,12 +19,11 @@ namespace TokenSigning.Signature
 {
     public class CmsSignerWithHash
     {
-        public byte[] sign(byte[] dataHash, byte[] certBytes, X509Certificate2 x509Cet)
+        public byte[] sign(byte[] dataHash, byte[] certBytes, X509Certificate2 x509Cert)
         {
             X509Certificate signerCertificate = new X509CertificateParser().ReadCertificate(certBytes);
 
-            byte[] signature = null;
-            signature = x509Cet.GetRSAPrivateKey().SignHash(
+            byte[] signature = x509Cert.GetRSAPrivateKey().SignHash(
                 dataHash,
                 HashAlgorithmName.SHA256,
                 RSASignaturePadding.Pkcs1

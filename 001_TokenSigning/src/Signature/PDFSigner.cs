@@ -13,7 +13,7 @@ namespace TokenSigning.Signature
         private static readonly ILog _LOG = LogManager.GetLogger(MethodBase.GetCurrentMethod().ReflectedType);
         public byte[] Sign(string data, X509Certificate2 certificate, out int code)
         {
-            code = -1;
+            code = (int)Common.SIG_RESPONSE_CODE.error;
             if (data == null)
             {
                 throw new ArgumentNullException("data");
@@ -39,14 +39,14 @@ namespace TokenSigning.Signature
                 catch (Exception exception)
                 {
                     _LOG.Error(exception);
-                    code = 6;
+                    code = (int)Common.SIG_RESPONSE_CODE.can_not_load_document;
                     return null;
                 }
             }
             try
             {
-                var signner = new CmsSignerWithHash();
-                byte[] signature = signner.sign(bytes, certificate.RawData, certificate);
+                var signer = new CmsSignerWithHash();
+                byte[] signature = signer.sign(bytes, certificate.RawData, certificate);
                 var str = Convert.ToBase64String(signature);
                 _LOG.Info("Hash: " + data + ". Sig: " + str);
                 return signature;
@@ -56,11 +56,11 @@ namespace TokenSigning.Signature
                 _LOG.Error(exception);
                 if (exception.Message.Contains("action was cancelled by the user") || exception.Message.Contains("Unspecified error"))
                 {
-                    code = 2;
+                    code = (int)Common.SIG_RESPONSE_CODE.user_cancel;
                 }
                 else
                 {
-                    code = 5;
+                    code = (int)Common.SIG_RESPONSE_CODE.failed;
                 }
             }
             return null;
@@ -76,19 +76,19 @@ namespace TokenSigning.Signature
             {
                 if (code == 0)
                 {
-                    response.code = 2;
+                    response.code = (int)Common.SIG_RESPONSE_CODE.user_cancel;
                     response.data = "user cancale";
                 }
                 else
                 {
-                    response.code = 3;
+                    response.code = (int)Common.SIG_RESPONSE_CODE.not_found_cert;
                     response.data = "not found certificate with serial: " + serial;
                 }
                 return response;
             }
             if (!mscertificate.HasPrivateKey)
             {
-                response.code = 4;
+                response.code = (int)Common.SIG_RESPONSE_CODE.private_key_not_exsit;
                 return response;
             }
             response = Utils.Utils.checkCert(mscertificate);
@@ -97,7 +97,7 @@ namespace TokenSigning.Signature
                 return response;
             }
 
-            response.code = 5;
+            response.code = (int)Common.SIG_RESPONSE_CODE.failed;
             try
             {
                 var dataSign = Sign(data, mscertificate, out code);
@@ -106,13 +106,13 @@ namespace TokenSigning.Signature
                     response.code = code;
                     return response;
                 }
-                response.code = 1;
+                response.code = (int)Common.SIG_RESPONSE_CODE.success;
                 response.data = Convert.ToBase64String(dataSign);
             }
             catch (Exception exception)
             {
                 _LOG.Error(exception);
-                response.code = -1;
+                response.code = (int)Common.SIG_RESPONSE_CODE.error;
             }
 
             return response;

@@ -26,7 +26,7 @@ namespace TokenSigning.Signature
         private const string SignatureMethod_SHA1 = "http://www.w3.org/2000/09/xmldsig#rsa-sha1";
         public byte[] Sign(byte[] data, X509Certificate2 certificate, out int code)
         {
-            code = -1;
+            code = (int)SIG_RESPONSE_CODE.error;
             if (data == null)
             {
                 throw new ArgumentNullException("data");
@@ -51,14 +51,14 @@ namespace TokenSigning.Signature
                 if (xmlDocument == null)
                 {
                     _LOG.Error("can not load xml document!");
-                    code = 6;
+                    code = (int)SIG_RESPONSE_CODE.can_not_load_document;
                     return null;
                 }
             }
             catch (Exception exception)
             {
                 _LOG.Error("Load document error. " + exception.Message);
-                code = 6;
+                code = (int)SIG_RESPONSE_CODE.can_not_load_document;
                 return null;
             }
             try
@@ -87,7 +87,7 @@ namespace TokenSigning.Signature
                 XmlElement xml = signedXml.GetXml();
                 xmlDocument.DocumentElement.AppendChild(xmlDocument.ImportNode(xml, true));
                 _LOG.Info("Xml signing success");
-                code = 1;
+                code = (int)SIG_RESPONSE_CODE.success;
                 return Encoding.UTF8.GetBytes(xmlDocument.OuterXml);
             }
             catch (Exception exception)
@@ -95,11 +95,11 @@ namespace TokenSigning.Signature
                 _LOG.Error(exception);
                 if (exception.Message.Contains("action was cancelled by the user") || exception.Message.Contains("Unspecified error"))
                 {
-                    code = 2;
+                    code = (int)SIG_RESPONSE_CODE.user_cancel;
                 }
                 else
                 {
-                    code = 5;
+                    code = (int)SIG_RESPONSE_CODE.failed;
                 }
             }
             return null;
@@ -115,19 +115,19 @@ namespace TokenSigning.Signature
             {
                 if (code == 0)
                 {
-                    response.code = 2;
+                    response.code = (int)SIG_RESPONSE_CODE.user_cancel;
                     response.data = "user cancale";
                 }
                 else
                 {
-                    response.code = 3;
+                    response.code = (int)SIG_RESPONSE_CODE.not_found_cert;
                     response.data = "not found certificate with serial: " + serial;
                 }
                 return response;
             }
             if (!mscertificate.HasPrivateKey)
             {
-                response.code = 4;
+                response.code = (int)SIG_RESPONSE_CODE.private_key_not_exsit;
                 return response;
             }
             response = Utils.Utils.checkCert(mscertificate);
@@ -136,7 +136,7 @@ namespace TokenSigning.Signature
                 return response;
             }
 
-            response.code = 5;
+            response.code = (int)SIG_RESPONSE_CODE.failed;
             try
             {
                 var dataSign = Sign(data, mscertificate, out code);
@@ -145,13 +145,13 @@ namespace TokenSigning.Signature
                     response.code = code;
                     return response;
                 }
-                response.code = 1;
+                response.code = (int)SIG_RESPONSE_CODE.success;
                 response.data = Convert.ToBase64String(dataSign);
             }
             catch (Exception exception)
             {
                 _LOG.Error(exception);
-                response.code = -1;
+                response.code = (int)SIG_RESPONSE_CODE.error;
             }
 
             return response;
