@@ -49,9 +49,8 @@ namespace TokenSigning
                         if (connectionDetails.Path == "/tokensigning")
                         {
                             {
-                                var service = new TokenSigingService(connectionDetails.Stream, connectionDetails.TcpClient,
+                                return new TokenSigingService(connectionDetails.Stream, connectionDetails.TcpClient,
                                     connectionDetails.Header, _logger);
-                                return service;
                             }
                         }
                         else

@@ -132,8 +132,6 @@ namespace TokenSigning.Certificate
                     // is tried. With none, there is no issuer.
                     var caIssuer_list = CertExtention.GetAuthorityInformationAccessIssuerCertUrl(x509Cert);
 
-                    var parser = new X509CertificateParser();
-
                     if(caIssuer_list.Count == 0)
                     {
                         return null;
@@ -146,7 +144,6 @@ namespace TokenSigning.Certificate
                     {
                         WebClient client = new WebClient();
                         var resData = client.DownloadData(new Uri(caIssuerUrl));
-                        X509Certificate2 issuerCert = null;
 
                         if (resData == null)
                         {
@@ -155,8 +152,7 @@ namespace TokenSigning.Certificate
                         }
                         else
                         {
-                            issuerCert = new X509Certificate2(resData);
-                            return issuerCert;
+                            return new X509Certificate2(resData);
                         }
                     }
                     catch (Exception)
@@ -167,8 +163,7 @@ namespace TokenSigning.Certificate
                         string CER_SignXROOTCA_SUBCA_FOR_EMAIL_BASE64 = "MIIE/zCCA+egAwIBAgIHAKb8Xg2n+DANBgkqhkiG9w0BAQsFADCByTELMAkGA1UEBhMCSU4xKDAmBgNVBAoTH0Z1dHVyaVEgU3lzdGVtcyBQcml2YXRlIExpbWl0ZWQxHTAbBgNVBAsTFENlcnRpZnlpbmcgQXV0aG9yaXR5MQ8wDQYDVQQREwYxODQxMDExGjAYBgNVBAgTEUphbW11IGFuZCBLYXNobWlyMRgwFgYDVQQJEw9BcnlhIFNhbWFqIFJvYWQxEjAQBgNVBDMTCVdhcmQgTm8gNTEWMBQGA1UEAxMNU2lnblggQ0EgMjAyMjAeFw0yMjA4MzAwNTA3MDhaFw0zMjA4MjYwODMyMzBaMHsxCzAJBgNVBAYTAklOMSgwJgYDVQQKEx9GdXR1cmlRIFN5c3RlbXMgUHJpdmF0ZSBMaW1pdGVkMQ8wDQYDVQQLEwZTdWItQ0ExMTAvBgNVBAMTKFNpZ25YIHN1Yi1DQSBmb3IgQ2xhc3MgMyBJbmRpdmlkdWFsIDIwMjIwggEiMA0GCSqGSIb3DQEBAQUAA4IBDwAwggEKAoIBAQCYE4gxI4SLUnTrkv7e7uZ8Pl2k9Tbohq3x9S3nFRvYIMKH+Kuq/PBz++hhxe7155PvNJuUavzdVuafNvWaAntQMUcWICe1S2znlOTXJpzq4fCtn6KANmzZMznmIoC0pgyozzxqxnWgQSS5zHG/W0kv2+QYYkj0nB9+drz+o7FaOLnaPQKsWYEfgSCk4h7BWgrg48sAU7kQ4A+I2l4hlKXZVsw3SDEzokc8NZx75oc5RKu+WnCukyC1fOw5s+6JxvhU73RjYDJoNJvxq6CQCIr3Vc0GU225i0ztHY92PyffwMfdn1xyWucyl9bYoaZnEbkd/cybskGLuuqw4LcTIfpBAgMBAAGjggE3MIIBMzATBgNVHSMEDDAKgAhDKXKQ3YV4LDARBgNVHQ4ECgQIQEr2tM3nQowwgYcGCCsGAQUFBwEBBHsweTBCBggrBgEFBQcwAoY2aHR0cHM6Ly9zaWdueGNhLmNvbS9yZXBvc2l0b3J5L2FpYS9TaWduWFJvb3RDQTIwMjIuY2VyMDMGCCsGAQUFBzABhidodHRwOi8vb2NzcC5zaWdueGNhLmNvbS9TaWduWFJvb3RDQTIwMjIwRwYDVR0fBEAwPjA8oDqgOIY2aHR0cHM6Ly9zaWdueGNhLmNvbS9yZXBvc2l0b3J5L2NybC9TaWduWFJvb3RDQTIwMjIuY3JsMBIGA1UdIAQLMAkwBwYFYIJkZAIwEgYDVR0TAQH/BAgwBgEB/wIBADAOBgNVHQ8BAf8EBAMCAQYwDQYJKoZIhvcNAQELBQADggEBAFDSxTQ1gJkMsjcGAdMdjlkM2ouC2ls64oMywutMrvpjhIkHxQi01UrGk6j8HGK//RAu/48WuUDwqzp9+FQHFXktY9VuFl+jOG3MyNLECcxQbZO1X99sDJ1cWkmyRO4w91i3Kw2y8peo5xhP7BSJICYT1SglYas+aRjbMHiDZa9jF3Ae7+wNJ//+BrhHdXZRPVxXOZPdpsCCPyE1/pwQ1aQ6fyVuCJUXMJBO5fYSg3VY5z4xWUYdTsHpGgyoe6KwRT9BVIRUznp1EV1bmYjAwrgMapXOgqdC/y++jZy5KJ7NLBoSPUNIR/TCtP6rKnryAsz3cUnIUMGHpr+QV060Mq0=";
                         if (caIssuerUrl.Contains("ZenraTroClass3Individual.cer"))
                         {
-                            X509Certificate2 issuerCert = new X509Certificate2(Convert.FromBase64String(CER_SignXROOTCA_SUBCA_FOR_EMAIL_BASE64));
-                            return issuerCert;
+                            return new X509Certificate2(Convert.FromBase64String(CER_SignXROOTCA_SUBCA_FOR_EMAIL_BASE64));
                         }
                     }
                 }
@@ -184,7 +179,7 @@ namespace TokenSigning.Certificate
         {
             var parser = new X509CertificateParser();
             Org.BouncyCastle.X509.X509Certificate certBouncyCastle = parser.ReadCertificate(cert.GetRawCertData());
-            return CertExtention.IsSelfSigned((Org.BouncyCastle.X509.X509Certificate)certBouncyCastle);
+            return CertExtention.IsSelfSigned(certBouncyCastle);
         }
 
         /// <summary>
@@ -252,7 +247,7 @@ namespace TokenSigning.Certificate
 
             var parser = new X509CertificateParser();
             Org.BouncyCastle.X509.X509Certificate certBouncyCastle = parser.ReadCertificate(cert.GetRawCertData());
-            return CertExtention.IsSelfSigned((Org.BouncyCastle.X509.X509Certificate)certBouncyCastle);
+            return CertExtention.IsSelfSigned(certBouncyCastle);
 
         }
 
@@ -398,8 +393,7 @@ namespace TokenSigning.Certificate
             try
             {
                 var client = new CrlClient();
-                var status = client.CheckCRL(certChain[0], certChain[1], timeCheck, crlUrl);
-                return status;
+                return client.CheckCRL(certChain[0], certChain[1], timeCheck, crlUrl);
             }
             catch (Exception ex)
             {
@@ -431,8 +425,7 @@ namespace TokenSigning.Certificate
             try
             {
                 var client = new CrlClient();
-                var status = client.CheckCRL(certChain[0], certChain[1], timeCheck, Convert.FromBase64String(crlBase64));
-                return status;
+                return client.CheckCRL(certChain[0], certChain[1], timeCheck, Convert.FromBase64String(crlBase64));
             }
             catch (Exception ex)
             {
@@ -496,8 +489,7 @@ namespace TokenSigning.Certificate
                 // then checked against both certificates at timeCheck.
                 var ocspReq = OcspClient.GenerateOcspRequest(issuerX509, certX509.SerialNumber);
                 var data = OcspClient.PostData(ocspUrlToUse, ocspReq.GetEncoded(), "application/ocsp-request", "application/ocsp-response");
-                var ocspStatus = OcspClient.ProcessOcspResponse(certX509, issuerX509, data, timeCheck);
-                return ocspStatus;
+                return OcspClient.ProcessOcspResponse(certX509, issuerX509, data, timeCheck);
             }
             catch (Exception ex)
             {

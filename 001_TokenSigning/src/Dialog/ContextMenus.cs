@@ -86,8 +86,7 @@ namespace TokenSigning.Dialog
 			{
 				// Disposing the ProcessIcon before exiting is the only cleanup done; any exception
 				// from it is swallowed so the process still exits.
-				bool flag = this._pi != null;
-				if (flag)
+				if (this._pi != null)
 				{
 					this._pi.Dispose();
 				}

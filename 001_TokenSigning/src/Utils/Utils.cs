@@ -38,7 +38,7 @@ namespace TokenSigning.Utils
                 X509Certificate2 issuerCert = certificateValidator.GetIssuerCert(cert);
                 if (issuerCert == null)
                 {
-                    response.data = "Can not check CA certificate. CA Name = " + cert.Issuer; ;
+                    response.data = "Can not check CA certificate. CA Name = " + cert.Issuer;
                     response.code = (int)ErrorConstants.ErrorCode.UNDEFINED_ERROR;
                     return response;
 
@@ -47,7 +47,7 @@ namespace TokenSigning.Utils
                 // shows the issuer name taken from the signer certificate.
                 if (!IsCaAllow(issuerCert))
                 {
-                    response.data = "Certificate issued by this CA cannot be used. CA Name = " + cert.Issuer; ;
+                    response.data = "Certificate issued by this CA cannot be used. CA Name = " + cert.Issuer;
                     response.code = (int)ErrorConstants.ErrorCode.UNDEFINED_ERROR;
                     return response;
                 }
