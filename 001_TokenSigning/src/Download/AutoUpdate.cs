@@ -81,7 +81,7 @@ namespace TokenSigning.Download
                     if (!OriginPolicy.IsAllowedOutboundUrl(m.url)) return null;
                     // Only a strictly newer version counts. An equal or older one also clears any
                     // earlier result, so a stale offer is dropped.
-                    if (PortalClient.CompareVersion(m.version, "2.2.0") <= 0)
+                    if (PortalClient.CompareVersion(m.version, TokenSigningEnv.Common.TSConstant.VERSION) <= 0)
                     {
                         Available = null;
                         return null;

@@ -12,7 +12,7 @@ using TokenSigning.Token;
 namespace TokenSigning.Download
 {
     /// <summary>
-    /// ZenraTro-Utility "Greenbook" redesign: Download a DSC for your ZenraTro application.
+    /// ZenraTro-Utility: Download a DSC for your ZenraTro application.
     /// </summary>
     public class DownloadDscForm : Form
     {
@@ -92,7 +92,7 @@ namespace TokenSigning.Download
         private readonly string _issueMethod = ConfigurationManager.AppSettings["IssueMethod"] ?? "AUTO";
         #endregion
 
-        private readonly TokenSigningHandler _h = new TokenSigningHandler();
+        private readonly TokenSigningHandler _handler = new TokenSigningHandler();
         private DateTime _sessionStart = DateTime.MinValue;
         private const int SessionMinutes = 10;
         private readonly Timer _sessionTimer = new Timer { Interval = 1000 };
@@ -167,7 +167,7 @@ namespace TokenSigning.Download
             _lUtility = util;
             _lUtility.Text = "ZenraTro Utility";
 
-            // Greenbook actions — View history + Start over now live in the header on every step
+            // View history and Start over live in the header on every step
             var actions = new FlowLayoutPanel
             {
                 AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.LeftToRight,
@@ -261,8 +261,7 @@ namespace TokenSigning.Download
         #region === Panel builders ===
         private Panel NewPanel()
         {
-            var p = new Panel { Dock = DockStyle.Fill, Padding = new Padding(28), Visible = false, BackColor = Color.White };
-            return p;
+            return new Panel { Dock = DockStyle.Fill, Padding = new Padding(28), Visible = false, BackColor = Color.White };
         }
         private Label L(string t, int y, bool muted = false)
         {
@@ -865,7 +864,7 @@ namespace TokenSigning.Download
                 _bImportEnc.Visible = _needEnc;
                 _lEncStatus.Visible = _needEnc;
 
-                // Greenbook layout — stack the two governed buttons vertically when both are needed
+                // Stack the two governed buttons vertically when both are needed
                 if (_needSign && _needEnc)
                 {
                     _bImportEnc.Top = _bImport.Top + 46;
@@ -925,7 +924,7 @@ namespace TokenSigning.Download
                 foreach (var t in tokens)
                 {
                     // Evaluate off the UI thread.
-                    var d = await Task.Run(() => TokenPolicy.Evaluate(t, _h));
+                    var d = await Task.Run(() => TokenPolicy.Evaluate(t, _handler));
                     string serial = Clean(t.SerialNumber);
                     // Keyed by the trimmed serial, the same Clean form that ImportSigningAsync
                     // uses; a duplicate serial keeps the last decision.
@@ -1306,12 +1305,12 @@ namespace TokenSigning.Download
                         prm.Remove(hw);
                     // Escrow the software key pair for encryption certificates; Document Signer / Admin
                     // classes are not escrowed.
-                    string tt0 = _enrolment.Value<string>("certification_type") ?? "";
-                    string cc0 = _enrolment.Value<string>("certification_class") ?? "";
+                    string certificationType = _enrolment.Value<string>("certification_type") ?? "";
+                    string certificationClass = _enrolment.Value<string>("certification_class") ?? "";
                     // Key material is sent for escrow only when the certification type is
                     // Encryption or Both and the class is none of Class3DocSigner, Class2DocSigner
                     // or admin.
-                    if ((tt0 == "Both" || tt0 == "Encryption") && cc0 != "Class3DocSigner" && cc0 != "Class2DocSigner" && cc0 != "admin")
+                    if ((certificationType == "Both" || certificationType == "Encryption") && certificationClass != "Class3DocSigner" && certificationClass != "Class2DocSigner" && certificationClass != "admin")
                     {
                         prm["private_key"] = soft.privateKey;
                         prm["public_key"] = soft.publicKey;
@@ -1391,7 +1390,7 @@ namespace TokenSigning.Download
         {
             var args = new JObject();
             args["dllList"] = TokenPolicy.DllList;
-            var rsp = _h.GetTokenList(args);
+            var rsp = _handler.GetTokenList(args);
             // Any handler code other than 1, or an empty payload, is treated as "no tokens" and
             // not as an error.
             if (rsp.code != 1 || string.IsNullOrEmpty(rsp.data)) return new List<TkInfo>();
@@ -1405,7 +1404,7 @@ namespace TokenSigning.Download
             args["dllName"] = dllName;
             args["tokenSerial"] = serial;
             args["userName"] = dn;
-            var rsp = _h.GenCsrWithNewKey(args);
+            var rsp = _handler.GenCsrWithNewKey(args);
             if (rsp.code != 1)
                 throw new Exception(rsp.error ?? ("CSR generation failed (code " + rsp.code + ")"));
             string body = rsp.data ?? "";
@@ -1420,7 +1419,7 @@ namespace TokenSigning.Download
         {
             var args = new JObject();
             args["subjectDN"] = dn;
-            var rsp = _h.GenCsrWithSoftKey(args);
+            var rsp = _handler.GenCsrWithSoftKey(args);
             if (rsp.code != 1)
                 throw new Exception(rsp.error ?? ("Software key generation failed (code " + rsp.code + ")"));
             string body = rsp.data ?? "";
@@ -1435,7 +1434,7 @@ namespace TokenSigning.Download
             args["keyID"] = keyID;
             args["certBase64"] = certBase64;
             args["certCA"] = certCA ?? "";
-            var rsp = _h.ImportCertWithSoftKey(args);
+            var rsp = _handler.ImportCertWithSoftKey(args);
             if (rsp.code != 1)
                 throw new Exception(rsp.error ?? ("PFX creation failed (code " + rsp.code + ")"));
             // An empty path is accepted; the summary then leaves out the path in brackets.
@@ -1450,7 +1449,7 @@ namespace TokenSigning.Download
             args["tokenSerial"] = serial;
             args["certBase64"] = certBase64;
             args["certCA"] = certCA ?? "";
-            var rsp = _h.ImportCert(args);
+            var rsp = _handler.ImportCert(args);
             if (rsp.code != 1)
                 throw new Exception(rsp.error ?? ("Certificate import failed (code " + rsp.code + ")"));
         }

@@ -57,7 +57,7 @@ namespace TokenSigning.Download
         static void ThrowIfUpgradeRequired(HttpResponseMessage resp, JObject j)
         {
             bool gate = resp.StatusCode == HttpStatusCode.UpgradeRequired
-                        || (j != null && (string)j.Value<string>("error_code") == "UPGRADE_REQUIRED");
+                        || (j != null && j.Value<string>("error_code") == "UPGRADE_REQUIRED");
             if (!gate) return;
             string min = j != null ? (j.Value<string>("min_version") ?? "") : "";
             string url = j != null ? (j.Value<string>("download_url") ?? "") : "";
@@ -182,9 +182,9 @@ namespace TokenSigning.Download
             if (mv.Success)
             {
                 PageMinVersion = mv.Groups[1].Value;
-                // "2.2.0" must stay in step with the X-ZenraTro-Client header set in the
+                // TSConstant.VERSION must stay in step with the X-ZenraTro-Client header set in the
                 // constructor.
-                if (CompareVersion("2.2.0", PageMinVersion) < 0)
+                if (CompareVersion(TSConstant.VERSION, PageMinVersion) < 0)
                     throw new UpgradeRequiredException("ZenraTro Utility " + PageMinVersion + " or later is required. Please update and try again.", PageMinVersion, _page);
             }
 
@@ -235,7 +235,7 @@ namespace TokenSigning.Download
             // j must be non-null. Every caller passes a parsed object, or an empty JObject in
             // GetStatusAsync.
             if (resp.StatusCode == HttpStatusCode.Forbidden &&
-                (string)j.Value<string>("error_code") == "CLIENT_NOT_AUTHORISED")
+                j.Value<string>("error_code") == "CLIENT_NOT_AUTHORISED")
                 throw new Exception((j.Value<string>("message") ?? "This client is not authorised.")
                     + " (check the PC clock and the utility installation)");
         }
