@@ -78,18 +78,18 @@ namespace TokenSigning.Certificate
                 {
                     // Exactly one space must separate date and time. A second space gives three
                     // parts and falls through to DateTime.Now.
-                    var dtDt = source.Split(' ');
+                    var dateAndTime = source.Split(' ');
 
-                    if (dtDt.Length == 2)
+                    if (dateAndTime.Length == 2)
                     {
-                        var dt = dtDt[0].Split('/');
-                        var time = dtDt[1].Split(':');
+                        var date = dateAndTime[0].Split('/');
+                        var time = dateAndTime[1].Split(':');
 
-                        if (dt.Length == 3 && time.Length == 3)
+                        if (date.Length == 3 && time.Length == 3)
                         {
-                            var day = int.Parse(dt[0]);
-                            var month = int.Parse(dt[1]);
-                            var year = int.Parse(dt[2]);
+                            var day = int.Parse(date[0]);
+                            var month = int.Parse(date[1]);
+                            var year = int.Parse(date[2]);
 
                             var hour = int.Parse(time[0]);
                             var minute = int.Parse(time[1]);
@@ -160,10 +160,10 @@ namespace TokenSigning.Certificate
                         // When the issuer download fails, an embedded issuer is returned only for
                         // a URL naming this file. Any other URL falls through to the null at the
                         // end of the method.
-                        string CER_SignXROOTCA_SUBCA_FOR_EMAIL_BASE64 = "MIIE/zCCA+egAwIBAgIHAKb8Xg2n+DANBgkqhkiG9w0BAQsFADCByTELMAkGA1UEBhMCSU4xKDAmBgNVBAoTH0Z1dHVyaVEgU3lzdGVtcyBQcml2YXRlIExpbWl0ZWQxHTAbBgNVBAsTFENlcnRpZnlpbmcgQXV0aG9yaXR5MQ8wDQYDVQQREwYxODQxMDExGjAYBgNVBAgTEUphbW11IGFuZCBLYXNobWlyMRgwFgYDVQQJEw9BcnlhIFNhbWFqIFJvYWQxEjAQBgNVBDMTCVdhcmQgTm8gNTEWMBQGA1UEAxMNU2lnblggQ0EgMjAyMjAeFw0yMjA4MzAwNTA3MDhaFw0zMjA4MjYwODMyMzBaMHsxCzAJBgNVBAYTAklOMSgwJgYDVQQKEx9GdXR1cmlRIFN5c3RlbXMgUHJpdmF0ZSBMaW1pdGVkMQ8wDQYDVQQLEwZTdWItQ0ExMTAvBgNVBAMTKFNpZ25YIHN1Yi1DQSBmb3IgQ2xhc3MgMyBJbmRpdmlkdWFsIDIwMjIwggEiMA0GCSqGSIb3DQEBAQUAA4IBDwAwggEKAoIBAQCYE4gxI4SLUnTrkv7e7uZ8Pl2k9Tbohq3x9S3nFRvYIMKH+Kuq/PBz++hhxe7155PvNJuUavzdVuafNvWaAntQMUcWICe1S2znlOTXJpzq4fCtn6KANmzZMznmIoC0pgyozzxqxnWgQSS5zHG/W0kv2+QYYkj0nB9+drz+o7FaOLnaPQKsWYEfgSCk4h7BWgrg48sAU7kQ4A+I2l4hlKXZVsw3SDEzokc8NZx75oc5RKu+WnCukyC1fOw5s+6JxvhU73RjYDJoNJvxq6CQCIr3Vc0GU225i0ztHY92PyffwMfdn1xyWucyl9bYoaZnEbkd/cybskGLuuqw4LcTIfpBAgMBAAGjggE3MIIBMzATBgNVHSMEDDAKgAhDKXKQ3YV4LDARBgNVHQ4ECgQIQEr2tM3nQowwgYcGCCsGAQUFBwEBBHsweTBCBggrBgEFBQcwAoY2aHR0cHM6Ly9zaWdueGNhLmNvbS9yZXBvc2l0b3J5L2FpYS9TaWduWFJvb3RDQTIwMjIuY2VyMDMGCCsGAQUFBzABhidodHRwOi8vb2NzcC5zaWdueGNhLmNvbS9TaWduWFJvb3RDQTIwMjIwRwYDVR0fBEAwPjA8oDqgOIY2aHR0cHM6Ly9zaWdueGNhLmNvbS9yZXBvc2l0b3J5L2NybC9TaWduWFJvb3RDQTIwMjIuY3JsMBIGA1UdIAQLMAkwBwYFYIJkZAIwEgYDVR0TAQH/BAgwBgEB/wIBADAOBgNVHQ8BAf8EBAMCAQYwDQYJKoZIhvcNAQELBQADggEBAFDSxTQ1gJkMsjcGAdMdjlkM2ouC2ls64oMywutMrvpjhIkHxQi01UrGk6j8HGK//RAu/48WuUDwqzp9+FQHFXktY9VuFl+jOG3MyNLECcxQbZO1X99sDJ1cWkmyRO4w91i3Kw2y8peo5xhP7BSJICYT1SglYas+aRjbMHiDZa9jF3Ae7+wNJ//+BrhHdXZRPVxXOZPdpsCCPyE1/pwQ1aQ6fyVuCJUXMJBO5fYSg3VY5z4xWUYdTsHpGgyoe6KwRT9BVIRUznp1EV1bmYjAwrgMapXOgqdC/y++jZy5KJ7NLBoSPUNIR/TCtP6rKnryAsz3cUnIUMGHpr+QV060Mq0=";
+                        string CER_SignX_SUBCA_CLASS3_INDIVIDUAL_BASE64 = "MIIE/zCCA+egAwIBAgIHAKb8Xg2n+DANBgkqhkiG9w0BAQsFADCByTELMAkGA1UEBhMCSU4xKDAmBgNVBAoTH0Z1dHVyaVEgU3lzdGVtcyBQcml2YXRlIExpbWl0ZWQxHTAbBgNVBAsTFENlcnRpZnlpbmcgQXV0aG9yaXR5MQ8wDQYDVQQREwYxODQxMDExGjAYBgNVBAgTEUphbW11IGFuZCBLYXNobWlyMRgwFgYDVQQJEw9BcnlhIFNhbWFqIFJvYWQxEjAQBgNVBDMTCVdhcmQgTm8gNTEWMBQGA1UEAxMNU2lnblggQ0EgMjAyMjAeFw0yMjA4MzAwNTA3MDhaFw0zMjA4MjYwODMyMzBaMHsxCzAJBgNVBAYTAklOMSgwJgYDVQQKEx9GdXR1cmlRIFN5c3RlbXMgUHJpdmF0ZSBMaW1pdGVkMQ8wDQYDVQQLEwZTdWItQ0ExMTAvBgNVBAMTKFNpZ25YIHN1Yi1DQSBmb3IgQ2xhc3MgMyBJbmRpdmlkdWFsIDIwMjIwggEiMA0GCSqGSIb3DQEBAQUAA4IBDwAwggEKAoIBAQCYE4gxI4SLUnTrkv7e7uZ8Pl2k9Tbohq3x9S3nFRvYIMKH+Kuq/PBz++hhxe7155PvNJuUavzdVuafNvWaAntQMUcWICe1S2znlOTXJpzq4fCtn6KANmzZMznmIoC0pgyozzxqxnWgQSS5zHG/W0kv2+QYYkj0nB9+drz+o7FaOLnaPQKsWYEfgSCk4h7BWgrg48sAU7kQ4A+I2l4hlKXZVsw3SDEzokc8NZx75oc5RKu+WnCukyC1fOw5s+6JxvhU73RjYDJoNJvxq6CQCIr3Vc0GU225i0ztHY92PyffwMfdn1xyWucyl9bYoaZnEbkd/cybskGLuuqw4LcTIfpBAgMBAAGjggE3MIIBMzATBgNVHSMEDDAKgAhDKXKQ3YV4LDARBgNVHQ4ECgQIQEr2tM3nQowwgYcGCCsGAQUFBwEBBHsweTBCBggrBgEFBQcwAoY2aHR0cHM6Ly9zaWdueGNhLmNvbS9yZXBvc2l0b3J5L2FpYS9TaWduWFJvb3RDQTIwMjIuY2VyMDMGCCsGAQUFBzABhidodHRwOi8vb2NzcC5zaWdueGNhLmNvbS9TaWduWFJvb3RDQTIwMjIwRwYDVR0fBEAwPjA8oDqgOIY2aHR0cHM6Ly9zaWdueGNhLmNvbS9yZXBvc2l0b3J5L2NybC9TaWduWFJvb3RDQTIwMjIuY3JsMBIGA1UdIAQLMAkwBwYFYIJkZAIwEgYDVR0TAQH/BAgwBgEB/wIBADAOBgNVHQ8BAf8EBAMCAQYwDQYJKoZIhvcNAQELBQADggEBAFDSxTQ1gJkMsjcGAdMdjlkM2ouC2ls64oMywutMrvpjhIkHxQi01UrGk6j8HGK//RAu/48WuUDwqzp9+FQHFXktY9VuFl+jOG3MyNLECcxQbZO1X99sDJ1cWkmyRO4w91i3Kw2y8peo5xhP7BSJICYT1SglYas+aRjbMHiDZa9jF3Ae7+wNJ//+BrhHdXZRPVxXOZPdpsCCPyE1/pwQ1aQ6fyVuCJUXMJBO5fYSg3VY5z4xWUYdTsHpGgyoe6KwRT9BVIRUznp1EV1bmYjAwrgMapXOgqdC/y++jZy5KJ7NLBoSPUNIR/TCtP6rKnryAsz3cUnIUMGHpr+QV060Mq0=";
                         if (caIssuerUrl.Contains("ZenraTroClass3Individual.cer"))
                         {
-                            return new X509Certificate2(Convert.FromBase64String(CER_SignXROOTCA_SUBCA_FOR_EMAIL_BASE64));
+                            return new X509Certificate2(Convert.FromBase64String(CER_SignX_SUBCA_CLASS3_INDIVIDUAL_BASE64));
                         }
                     }
                 }
